@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using HrActiveX;
 using DTMServer;
 using System.Reflection;
 using System.Configuration;
 using System.Diagnostics;
 
 namespace ControlLibGui {
+	using static HrActiveX;
 	/// <summary>
 	/// Interaction logic for MeasurementWindow.xaml
 	/// </summary>

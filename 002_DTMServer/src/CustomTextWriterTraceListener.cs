@@ -49,10 +49,7 @@ namespace DTMServer
                         WriteLine(message, st.GetFrame(3).GetMethod().Name.Equals("TraceError") ? "ERROR" : "");
                         break;
                     case "TraceWarning":
-                        // The check is for "TraceError" inside the TraceWarning case, so this
-                        // always passes an empty category and warnings are logged like plain
-                        // lines.
-                        WriteLine(message, st.GetFrame(3).GetMethod().Name.Equals("TraceError") ? "WARNING" : "");
+                        WriteLine(message, st.GetFrame(3).GetMethod().Name.Equals("TraceWarning") ? "WARNING" : "");
                         break;
                     case "TraceInformation":
                         WriteLine(message, "");

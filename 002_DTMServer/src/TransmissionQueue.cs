@@ -20,6 +20,16 @@ namespace DTMServer
 		}
 	}
 
+	public class TransmissionQueueExceptionEventArgs : EventArgs
+	{
+		public Exception Exception { get; private set; }
+
+		public TransmissionQueueExceptionEventArgs(Exception exception)
+		{
+			Exception = exception;
+		}
+	}
+
 	public sealed class TransmissionQueue<T>
 	{
 		/// <summary>
