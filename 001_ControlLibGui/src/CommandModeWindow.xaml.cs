@@ -16,6 +16,7 @@ namespace ControlLibGui
             // assumes Init has already run; otherwise GlobalHrDtm is null here.
             HrActiveX.GlobalHrDtm.DeviceParameters.InitializeConfigurationItemList();
             InitializeComponent();
+            DataContext = HrActiveX.DeviceParameters;
             if (!HrActiveX.GlobalHrDtm.Communicator.IsConnected)
             {
                 MessageBox.Show("No communication to device.");
@@ -54,11 +55,11 @@ namespace ControlLibGui
                 string hexBuffer = wOutputBinTf.Text;
 
                 // Text in the string box wins over the hex box: its ASCII bytes are sent as
-                // dash-separated hex, e.g. "AB" becomes "41-42".
+                // hex, e.g. "AB" becomes "4142".
                 if (wOutputStringTf.Text.Length > 0)
                 {
                     var bytes = new ASCIIEncoding().GetBytes(wOutputStringTf.Text);
-                    hexBuffer = BitConverter.ToString(bytes);
+                    hexBuffer = BitConverter.ToString(bytes).Replace("-", "");
                 }
                 // Quantity -1 and a hex payload mark this call as a write rather than a read.
                 HrActiveX.GlobalHrDtm.Communicator.Command("", address, -1, hexBuffer);

@@ -225,7 +225,7 @@ namespace ControlLibGui
         #region Implemented Interface Method of IDtmActiveXControl
         /// <summary>
         /// Called by the frame with the DTM and an FDT function-call XML document; the UI is only
-        /// built when functionId is "2".
+        /// built when functionId is "2" (measurement) or "3" (command mode).
         /// </summary>
         public bool Init(string invokeId, string functionCall, IDtm dtm)
         {
@@ -245,6 +245,8 @@ namespace ControlLibGui
 
             if (wertStr == "2")
                 InitializeComponent(2);
+            if (wertStr == "3")
+                InitializeComponent(3);
 
             return true;
         }
@@ -267,6 +269,8 @@ namespace ControlLibGui
             _host = new ElementHost();
             if(uiType==2)
             Ui = new MeasurementWindow();
+            if(uiType==3)
+            Ui = new CommandModeWindow();
             SuspendLayout();
 
             // 

@@ -24,6 +24,7 @@ namespace ControlLibGui {
 		public MeasurementWindow() {
 			GlobalHrDtm.DeviceParameters.InitializeConfigurationItemList();
 			InitializeComponent();
+            DataContext = DeviceParameters;
             IsPrivateEnabled = false;
 
             if (!GlobalHrDtm.Communicator.IsConnected) {
