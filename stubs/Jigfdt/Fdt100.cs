@@ -1,6 +1,6 @@
 // Stand-in for the FDT 1.x interfaces of the FDT interop assembly (namespace Jigfdt.Fdt100),
 // outside code that no registry serves: only the members that the DTM, the GUI, the stand-ins
-// and the example call.
+// and the frame's part (the example and the tests) call.
 namespace Jigfdt.Fdt100
 {
 	public interface IDtm
