@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DTMServer;
 using FdtHost;
 
@@ -51,12 +52,17 @@ namespace Example
 				}
 			}
 
-			foreach (string name in DeviceParameters.Configuration.Keys)
+			// One read a register block fills all of its parameters.
+			var readBlocks = new HashSet<string>();
+			foreach (DeviceConfigurationItem item in DeviceParameters.Configuration.Values)
 			{
-				if (!DeviceParameters.Configuration[name].IsReadable)
-					continue;
-				dtm.DeviceParameters.ReadParameters(name);
-				Console.WriteLine(name + "=" + DeviceParameters.Configuration[name].Value);
+				if (item.IsReadable && readBlocks.Add(item.CommandName))
+					dtm.DeviceParameters.ReadParameters(item.ParameterName);
+			}
+			foreach (DeviceConfigurationItem item in DeviceParameters.Configuration.Values)
+			{
+				if (item.IsReadable)
+					Console.WriteLine(item.ParameterName + "=" + item.Value);
 			}
 
 			dtm.PrepareToReleaseCommunication();
