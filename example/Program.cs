@@ -37,6 +37,9 @@ namespace Example
 					string name = args[i].Substring(0, args[i].IndexOf('='));
 					string text = args[i].Substring(name.Length + 1);
 					DeviceConfigurationItem item = DeviceParameters.Configuration[name];
+					// The whole block is written, so its other parameters are read first, as the GUI does.
+					if (item.IsReadable)
+						dtm.DeviceParameters.ReadParameters(name);
 					if (item.ValueType == typeof(uint))
 						item.Value = uint.Parse(text);
 					else if (item.ValueType == typeof(float))
