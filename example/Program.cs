@@ -36,7 +36,7 @@ namespace Example
 				{
 					string name = args[i].Substring(0, args[i].IndexOf('='));
 					string text = args[i].Substring(name.Length + 1);
-					DeviceConfigurationItem item = DeviceParameters.Configuration[name];
+					DeviceConfigurationItem item = dtm.DeviceParameters.Configuration[name];
 					// The whole block is written, so its other parameters are read first, as the GUI does.
 					if (item.IsReadable)
 						dtm.DeviceParameters.ReadParameters(name);
@@ -57,12 +57,12 @@ namespace Example
 
 			// One read a register block fills all of its parameters.
 			var readBlocks = new HashSet<string>();
-			foreach (DeviceConfigurationItem item in DeviceParameters.Configuration.Values)
+			foreach (DeviceConfigurationItem item in dtm.DeviceParameters.Configuration.Values)
 			{
 				if (item.IsReadable && readBlocks.Add(item.CommandName))
 					dtm.DeviceParameters.ReadParameters(item.ParameterName);
 			}
-			foreach (DeviceConfigurationItem item in DeviceParameters.Configuration.Values)
+			foreach (DeviceConfigurationItem item in dtm.DeviceParameters.Configuration.Values)
 			{
 				if (item.IsReadable)
 					Console.WriteLine(item.ParameterName + "=" + item.Value);

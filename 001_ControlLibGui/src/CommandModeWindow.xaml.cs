@@ -3,21 +3,24 @@ using System.Diagnostics;
 using System.Text;
 using System.Timers;
 using System.Windows;
+using DTMServer;
 
 namespace ControlLibGui
 {
     public partial class CommandModeWindow
     {
         private readonly Timer _timer;
+        // The DTM that Init handed over for this window.
+        private readonly HrDtm _dtm = HrActiveX.GlobalHrDtm;
 
         public CommandModeWindow()
         {
-            // Device parameters come from the shared DTM set by HrActiveX.Init, so this window
+            // Device parameters come from the DTM set by HrActiveX.Init, so this window
             // assumes Init has already run; otherwise GlobalHrDtm is null here.
-            HrActiveX.GlobalHrDtm.DeviceParameters.InitializeConfigurationItemList();
+            _dtm.DeviceParameters.InitializeConfigurationItemList();
             InitializeComponent();
-            DataContext = HrActiveX.DeviceParameters;
-            if (!HrActiveX.GlobalHrDtm.Communicator.IsConnected)
+            DataContext = _dtm.DeviceParameters;
+            if (!_dtm.Communicator.IsConnected)
             {
                 MessageBox.Show("No communication to device.");
             }
@@ -25,6 +28,9 @@ namespace ControlLibGui
             // oxygen poll per second.
             _timer = new Timer(1000) { Enabled = false };
             _timer.Elapsed += TimerElapsed;
+            // Polling pauses while the window is unloaded and goes on when it is loaded again.
+            Unloaded += (sender, e) => _timer.Stop();
+            Loaded += (sender, e) => _timer.Enabled = Equals(TestButton.Content, "Stoppen");
         }
 
         private void button1_Click(object sender, RoutedEventArgs e)
@@ -37,9 +43,9 @@ namespace ControlLibGui
                 int quantity = int.Parse(QuantityTf.Text);
                 // The old debug result is cleared first so a failed Command call leaves no stale
                 // reply displayed as current.
-                HrActiveX.GlobalHrDtm.DeviceParameters.ClearDebugCommand();
-                string reply = HrActiveX.GlobalHrDtm.Communicator.Command("DEBUG_PARAMS", startAddress, quantity, null);
-                HrActiveX.GlobalHrDtm.DeviceParameters.SetDebugCommand(reply);
+                _dtm.DeviceParameters.ClearDebugCommand();
+                string reply = _dtm.Communicator.Command("DEBUG_PARAMS", startAddress, quantity, null);
+                _dtm.DeviceParameters.SetDebugCommand(reply);
             }
             catch (Exception x)
             {
@@ -62,17 +68,17 @@ namespace ControlLibGui
                     hexBuffer = BitConverter.ToString(bytes).Replace("-", "");
                 }
                 // Quantity -1 and a hex payload mark this call as a write rather than a read.
-                HrActiveX.GlobalHrDtm.Communicator.Command("", address, -1, hexBuffer);
+                _dtm.Communicator.Command("", address, -1, hexBuffer);
             }
-            catch (Exception)
+            catch (Exception x)
             {
-                // ignored
+                _dtm.DeviceParameters.AddError(x.Message);
             }
         }
 
         private void ClearErrorLog_Click(object sender, RoutedEventArgs e)
         {
-            HrActiveX.DeviceParameters.ClearError();
+            _dtm.DeviceParameters.ClearError();
         }
 
         private void TestButton_Click(object sender, RoutedEventArgs e)
@@ -94,8 +100,8 @@ namespace ControlLibGui
         /// </summary>
         public void TimerElapsed(object sender, ElapsedEventArgs e)
         {
-            HrActiveX.DeviceParameters.ReadParameters("S2pH");
-            HrActiveX.DeviceParameters.ReadParameters("S1OxyPartialPressure");
+            _dtm.DeviceParameters.ReadParameters("S2pH");
+            _dtm.DeviceParameters.ReadParameters("S1OxyPartialPressure");
         }
     }
 }

@@ -25,8 +25,7 @@ namespace ControlLibGui
         private IDtm _dtm;
 
         /// <summary>
-        /// Static, so every control instance and window in the process shares the DTM from the most
-        /// recent Init call.
+        /// The DTM from the most recent Init call; each window keeps the one it was built with.
         /// </summary>
         private static HrDtm _GlobalHrDtm;
 
@@ -89,6 +88,7 @@ namespace ControlLibGui
                 // Overwrites the TypeLib default value, so the subkey created above must exist
                 // before this write.
                 typeLibKey?.SetValue(null, "{853E8761-EF0C-4F8F-9020-AA25ACF1EB66}");
+                typeLibKey?.Close();
                 baseKey.Close();
             }
         }
@@ -104,9 +104,12 @@ namespace ControlLibGui
             if (baseKey != null)
             {
                 baseKey.DeleteSubKey("Control", false);
-                baseKey.OpenSubKey("InprocServer32", true);
+                foreach (string subKey in new[] { "Programmable", "Insertable", "TypeLib", "VersionIndependentProgID", "MiscStatus" })
+                    baseKey.DeleteSubKeyTree(subKey, false);
+                var inProcKey = baseKey.OpenSubKey("InprocServer32", true);
 
-                baseKey.DeleteSubKey("CodeBase", false);
+                inProcKey?.DeleteValue("CodeBase", false);
+                inProcKey?.Close();
 
                 baseKey.Close();
             }
@@ -178,8 +181,7 @@ namespace ControlLibGui
 
         public void GetUserClassID(out Guid pClsid)
         {
-            // Reports a fixed CLSID that differs from the class Guid attribute.
-            pClsid = new Guid("1E1027E3-39B7-4164-84E6-842AA2216C75");
+            pClsid = new Guid("121C3E0E-DC6E-45dc-952B-A6617F0FAA99");
         }
 
         public int GetUserType(uint dwFormOfType, IntPtr pszUserType)

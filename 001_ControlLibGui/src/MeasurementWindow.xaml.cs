@@ -14,7 +14,11 @@ namespace ControlLibGui {
 	/// </summary>
 	public partial class MeasurementWindow : UserControl {
         public static readonly Assembly Asm = GlobalHrDtm.Asm;
-        
+
+        // The DTM that Init handed over for this window; a later Init for another device does not
+        // change it.
+        private readonly HrDtm _dtm = GlobalHrDtm;
+        private readonly DeviceParameters DeviceParameters = GlobalHrDtm.DeviceParameters;
 
 		/// <summary>
 		/// The configuration list is built before InitializeComponent so parameter controls created
@@ -22,12 +26,12 @@ namespace ControlLibGui {
 		/// connected; only a message is shown.
 		/// </summary>
 		public MeasurementWindow() {
-			GlobalHrDtm.DeviceParameters.InitializeConfigurationItemList();
+			DeviceParameters.InitializeConfigurationItemList();
 			InitializeComponent();
             DataContext = DeviceParameters;
             IsPrivateEnabled = false;
 
-            if (!GlobalHrDtm.Communicator.IsConnected) {
+            if (!_dtm.Communicator.IsConnected) {
                     MessageBox.Show("No communication to device.");
             }
             AdjustByteOrder();
@@ -48,12 +52,12 @@ namespace ControlLibGui {
                 if (DeviceParameters.Configuration["ByteOrder"].Value != null) {
                     // The unboxing cast throws if the value is not a uint.
                     uint val = (uint)DeviceParameters.Configuration["ByteOrder"].Value;
-                    GlobalHrDtm.Communicator.IsBigEndian = (val != 0);
+                    _dtm.Communicator.IsBigEndian = (val != 0);
                     if (val != 0)
                         DeviceParameters.Configuration["ByteOrder"].Value = (uint)1;
                 }
                 else
-                    GlobalHrDtm.Communicator.IsBigEndian = false;
+                    _dtm.Communicator.IsBigEndian = false;
             }
         }
 
@@ -140,7 +144,7 @@ namespace ControlLibGui {
                 // level. The event args are unused, so null is passed.
                 Read_Click(ReadGarausBt, null);
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         private void WriteGaraus_Click(object sender, RoutedEventArgs e) {
@@ -153,7 +157,7 @@ namespace ControlLibGui {
                 DeviceParameters.WriteChannelParameter("RedLed");
                 DeviceParameters.WriteChannelParameter("UartVoltage");
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         private void WriteBaud_Click(object sender, RoutedEventArgs e) {
@@ -165,7 +169,7 @@ namespace ControlLibGui {
                         "1. Close MemoRail Parameter DTM,\n2. Change baud rate of communication DTM,\n3. Reconnect MemoRail\n", "Information");
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
 
         }
 
@@ -176,7 +180,7 @@ namespace ControlLibGui {
                 // Re-reads the byte order so the communicator follows the device after the reset.
                 AdjustByteOrder();
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
         }
 
         private void Bootloader_Click(object sender, RoutedEventArgs e) {
@@ -184,7 +188,7 @@ namespace ControlLibGui {
                 DeviceParameters.Configuration["RebootCode"].Value = (uint)888888;
                 DeviceParameters.WriteChannelParameter("RebootCode");
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
 
          
         }
@@ -194,7 +198,7 @@ namespace ControlLibGui {
                 DeviceParameters.Configuration["FactoryCode"].Value = (uint)0;
                 DeviceParameters.WriteChannelParameter("FactoryCode");
             }
-            catch (Exception) { }
+            catch (Exception ex) { MessageBox.Show(ex.Message); }
 
             
         }
@@ -211,10 +215,13 @@ namespace ControlLibGui {
         private void SetByteOrder_Click(object sender, RoutedEventArgs e) {
             if (DeviceParameters.Configuration["ByteOrder"].Value == null) return;
             // The write goes out with the old byte order. The communicator switches only after the
-            // write returns.
-            DeviceParameters.WriteChannelParameter("ByteOrder");
+            // write returns, and not when it failed.
+            try {
+                DeviceParameters.WriteChannelParameter("ByteOrder");
+            }
+            catch (Exception ex) { MessageBox.Show(ex.Message); return; }
             uint val = (uint)DeviceParameters.Configuration["ByteOrder"].Value;
-            GlobalHrDtm.Communicator.IsBigEndian = (val != 0);
+            _dtm.Communicator.IsBigEndian = (val != 0);
         }
 
 

@@ -12,10 +12,10 @@ namespace DTMServer
     public class Communicator
     {
         /// <summary>
-        /// Static, so every Communicator instance feeds the same queue; it is created once, by the
-        /// first non-null Communication assignment.
+        /// One queue per Communicator, so each device's work goes out on its own connection; it is
+        /// created by the first non-null Communication assignment.
         /// </summary>
-        private static TransmissionQueue<ModbusParms> _processQueue;
+        private TransmissionQueue<ModbusParms> _processQueue;
 
         public string CommunicationReference { get; set; }
         public string SlaveName { get; set; }
@@ -110,14 +110,14 @@ namespace DTMServer
             xmlNode.Attributes["startAddress"].Value = startAdress.ToString();
             xmlNode.Attributes["quantity"].Value = quantity.ToString();
             
-            // Failures from TransactionRequest are swallowed, so the waiting caller only sees the
-            // 3000 ms timeout.
+            // A failure of TransactionRequest ends the item at once with its message.
             try
             {
                  Communication.TransactionRequest(invokeId, xmlDoc.InnerXml);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Failed(invokeId, e);
             }
         }
 
@@ -140,8 +140,23 @@ namespace DTMServer
             xmlNode.Attributes["outputAddress"].Value = startAdress.ToString();
             xmlNode.Attributes["registerValues"].Value = output;
 
-            // Unlike the read path, an exception here propagates out of the queue's work handler.
-            Communication.TransactionRequest(invokeId, xmlDoc.InnerXml);            
+            // As on the read path, a failure ends the item at once with its message.
+            try
+            {
+                Communication.TransactionRequest(invokeId, xmlDoc.InnerXml);
+            }
+            catch (Exception e)
+            {
+                Failed(invokeId, e);
+            }
+        }
+
+        private void Failed(string invokeId, Exception e)
+        {
+            var modbus = _processQueue.GetWorkItem(invokeId);
+            if (modbus != null)
+                modbus.ErrorMessage = e.Message;
+            _processQueue.Next(invokeId);
         }
       
         /// <summary>

@@ -15,10 +15,10 @@ namespace DTMServer
     public class DeviceParameters : ViewModelBase
     {
         /// <summary>
-        /// Static, so all instances share the map that the last InitializeConfigurationItemList
-        /// call loaded.
+        /// The map that this instance's last InitializeConfigurationItemList call loaded, with the
+        /// values of its own device.
         /// </summary>
-        public static ConfigurationItemList Configuration { get; private set; }
+        public ConfigurationItemList Configuration { get; private set; }
         
         private int _activeChannel = 1;
 
@@ -46,9 +46,9 @@ namespace DTMServer
             }
         }
 
-        private static string _measurementType;
+        private string _measurementType;
 
-        private static string _refreshParameter;
+        private string _refreshParameter;
 
         public DeviceParameters(Communicator comunicator)
         {
@@ -87,6 +87,7 @@ namespace DTMServer
             var r = new XmlTextReader(copyScrModXMLPath);
             r.XmlResolver = null;
             doc.Load(r);
+            r.Close();
 
             foreach (XmlElement cmd in doc.GetElementsByTagName(xmlnsString + ":RegisterCommand"))
             {
@@ -128,11 +129,11 @@ namespace DTMServer
                                       ? param.GetElementsByTagName(xmlnsString + ":Dynamic")[0].InnerText
                                       : "";
 
-                    // The first definition of a parameter name wins; a duplicate is skipped
-                    // without advancing offset, which shifts the offsets of the parameters that
-                    // follow it.
+                    // The first definition of a parameter name wins; a duplicate is skipped, but its
+                    // bytes still count for the offsets of the parameters that follow it.
                     if (Configuration.ContainsKey(parameterName))
                     {
+                        offset += bytes;
                         continue;
                     }
 
@@ -210,14 +211,15 @@ namespace DTMServer
 
         /// <summary>
         /// Rebuilds the whole register block from every parameter sharing this command and writes
-        /// it as one value; parameters whose value is null are left out, which shifts the bytes
-        /// after them.
+        /// it as one value; a parameter whose value is null is written as zeros when a later one
+        /// follows it, and left out at the end of the block. Throws when the write got no answer.
         /// </summary>
         public void WriteChannelParameter(string parameterName)
         {
             var register = ChannelRegister(Configuration[parameterName].RegisterStart);
 
             var hex = "";
+            var gap = "";
             string commandName = Configuration[parameterName].CommandName;
 
             foreach (string parameter in Configuration.GetCommandParameters(commandName))
@@ -228,7 +230,10 @@ namespace DTMServer
 
                 var hexString = "";
                 if (value == null)
+                {
+                    gap += new string('0', length * 2);
                     continue;
+                }
 
                 if (type == typeof(uint))
                 {
@@ -259,11 +264,13 @@ namespace DTMServer
                     hexString = TypeConverter.AsciiToHexString(value.ToString().PadRight(Configuration[parameter].ParameterLength));
                 }
 
-                hex += hexString;
+                hex += gap + hexString;
+                gap = "";
             }
 
             // A quantity of -1 is passed because writes take their length from the hex data.
-            _Com.Command(parameterName, register, -1, hex);
+            if (_Com.Command(parameterName, register, -1, hex) == null)
+                throw new IOException(parameterName + " was not written.");
         }
 
         /// <summary>
@@ -284,7 +291,7 @@ namespace DTMServer
                 responseStr = TypeConverter.SwapRegisterValues(responseStr);                
             }           
 
-            // A conversion failure stops the remaining parameters without reporting anything.
+            // A conversion failure stops the remaining parameters and is traced as an error.
             try
             {
                 string commandName = Configuration[propertyName].CommandName;
@@ -310,8 +317,9 @@ namespace DTMServer
                     Trace.WriteLine(parameter + "(" + startRegister + "): " + Configuration[parameter].Value + "\n");
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Trace.TraceError(propertyName + ": " + e.Message);
             }
         }
 

@@ -220,24 +220,28 @@ namespace DTMServer
 				XmlNode connReq = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
 				connReq.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
 
+				// After an accepted disconnect, OnDisconnectResponse notifies the frame.
 				if (Communicator.Communication.DisconnectRequest(Guid.NewGuid().ToString(), xmlDisconnectRequest.InnerXml))
 				{
 					Communicator.CommunicationReference = null;
+					return true;
 				}
 			}
-			// The frame is notified even when no connection exists or the disconnect was refused.
+			// The frame is notified here when no connection exists or the disconnect was refused.
 			_fdtEvent.OnPreparedToReleaseCommunication(_sysTag);
 			return true;
 		}
 
 		public bool ReleaseCommunication()
 		{
+			if (Communicator.CommunicationReference == null)
+				return true;
 			XmlDocument xmlDisconnectRequest = new XmlDocument();
 			xmlDisconnectRequest.Load(HrDtm.XmlDir + "XMLDisconnectRequest.xml");
 
 			XmlNode connReq = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
-			// Unlike PrepareToReleaseCommunication, the request is sent even when no reference is
-			// held, and the result is ignored.
+			// As in PrepareToReleaseCommunication, the request is sent only while a reference is
+			// held; the result is ignored.
 			connReq.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
 
 			Communicator.Communication.DisconnectRequest(Guid.NewGuid().ToString(), xmlDisconnectRequest.InnerXml);
@@ -404,8 +408,7 @@ namespace DTMServer
 		public void OnDisconnectResponse(string invokeId, string response)
 		{
 			Communicator.IsConnected = false;
-			// The frame is notified again here after the disconnect completes, as in
-			// PrepareToReleaseCommunication.
+			// The frame learns here that an accepted disconnect has completed.
 			_fdtEvent.OnPreparedToReleaseCommunication(_sysTag);
 		}
 

@@ -65,16 +65,15 @@ namespace DTMServer
 		public EventWaitHandle QueueForWork(string key, T work)
 		{
 			EventWaitHandle newWaitProcess = new EventWaitHandle(false, EventResetMode.AutoReset);
-			// With more than one pending key, new work is refused and null is returned, so at most
-			// two requests are pending. The check runs outside the lock. A duplicate key makes Add
-			// throw after the item is already enqueued.
-			if (_pendingRequest.Count > 1)
-			{
-				Trace.TraceError("Revoked: pending queue size: " + _pendingRequest.Count);
-				return null; // signal error
-			}
 			lock (_workQueue)
 			{
+				// With more than one pending key, or with this key still pending, new work is
+				// refused and null is returned, so at most two requests are pending.
+				if (_pendingRequest.Count > 1 || _pendingRequest.ContainsKey(key))
+				{
+					Trace.TraceError("Revoked: pending queue size: " + _pendingRequest.Count);
+					return null; // signal error
+				}
 				_workQueue.Enqueue(work);
 				// The handle stored here is signalled by Next, so a caller can block on the
 				// returned handle until the response for its key arrives.
@@ -90,10 +89,12 @@ namespace DTMServer
 		/// </summary>
 		public void Clear()
 		{
-			// Not locked, so it can race with the worker and QueueForWork. Set followed by Reset
-			// can leave the worker woken or not.
-			_workQueue.Clear();
-			_pendingRequest.Clear();
+			// Set followed by Reset can leave the worker woken or not.
+			lock (_workQueue)
+			{
+				_workQueue.Clear();
+				_pendingRequest.Clear();
+			}
 			_waitProcess.Set();
 			_waitProcess.Reset();
 		}
@@ -150,11 +151,14 @@ namespace DTMServer
 		public T GetWorkItem(string key)
 		{
 			// An unknown key returns default(T) rather than throwing.
-			if (!_pendingRequest.ContainsKey(key))
-				return default(T);
+			lock (_workQueue)
+			{
+				if (!_pendingRequest.ContainsKey(key))
+					return default(T);
 
-			object[] stuff = _pendingRequest[key];
-			return (T) stuff[0];
+				object[] stuff = _pendingRequest[key];
+				return (T) stuff[0];
+			}
 		}
 
 		/// <summary>
@@ -163,11 +167,15 @@ namespace DTMServer
 		/// </summary>
 		public void Next(string key)
 		{
-			if (!_pendingRequest.ContainsKey(key))
-				return;
+			object[] stuff;
+			lock (_workQueue)
+			{
+				if (!_pendingRequest.ContainsKey(key))
+					return;
 
-			object[] stuff = _pendingRequest[key];
-			_pendingRequest.Remove(key);
+				stuff = _pendingRequest[key];
+				_pendingRequest.Remove(key);
+			}
 			EventWaitHandle w = (EventWaitHandle) stuff[1];
 			if (w != null) w.Set();
 		}

@@ -83,9 +83,8 @@ namespace DTMServer
 
 		public static string UIntToHexString(UInt32 val, bool littleEndian)
 		{
-			// "X4" pads to at least 4 digits, so values above 0xFFFF give more digits, and the
-			// swap then works word by word.
-			string newVal = val.ToString("X4");
+			// One register holds 4 digits: a value above 0xFFFF throws an OverflowException.
+			string newVal = checked((UInt16)val).ToString("X4");
 			if (littleEndian)
 				newVal = SwapRegisterValues(newVal);
 			return newVal;

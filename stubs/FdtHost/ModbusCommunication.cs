@@ -6,7 +6,8 @@ using Jigfdt.Fdt100;
 
 // Stand-in for the Modbus communication DTM and the device on its bus, which are not rebuilt
 // here: the device is a plain store of holding registers, zero at start, and every request is
-// answered at once from the request and the registers through the DTM's IFdtCommunicationEvents.
+// answered at once from the request and the registers through the IFdtCommunicationEvents of the
+// DTM that holds the request's communication reference.
 namespace FdtHost
 {
 	public class ModbusCommunication : IFdtCommunication
@@ -17,9 +18,11 @@ namespace FdtHost
 		/// <summary>The device's holding registers by their 0-based Modbus address.</summary>
 		public readonly ushort[] Registers;
 
+		/// <summary>While set, the device does not answer, and each transaction gets a communication error.</summary>
+		public bool Silent;
+
 		private readonly int _slaveAddress;
-		private readonly HashSet<string> _references = new HashSet<string>();
-		private IFdtCommunicationEvents _dtm;
+		private readonly Dictionary<string, IFdtCommunicationEvents> _connections = new Dictionary<string, IFdtCommunicationEvents>();
 		private int _lastReference;
 
 		public ModbusCommunication(int slaveAddress, int registerCount)
@@ -37,41 +40,43 @@ namespace FdtHost
 		{
 			if (protocolId != BusCategory)
 				return false;
-			_dtm = callback;
 			XmlNode serial = Parse(fdtXmlDocument).GetElementsByTagName("mb:ModbusSerial")[0];
 			if (serial.Attributes["slaveAddress"].Value != _slaveAddress.ToString())
 			{
-				_dtm.OnConnectResponse(invokeId, Error("no device at slave address " + serial.Attributes["slaveAddress"].Value));
+				callback.OnConnectResponse(invokeId, Error("no device at slave address " + serial.Attributes["slaveAddress"].Value));
 				return true;
 			}
 			string reference = (++_lastReference).ToString();
-			_references.Add(reference);
-			_dtm.OnConnectResponse(invokeId, "<FDT><ConnectResponse communicationReference=\"" + reference + "\" /></FDT>");
+			_connections.Add(reference, callback);
+			callback.OnConnectResponse(invokeId, "<FDT><ConnectResponse communicationReference=\"" + reference + "\" /></FDT>");
 			return true;
 		}
 
 		public bool DisconnectRequest(string invokeId, string fdtXmlDocument)
 		{
 			string reference = Parse(fdtXmlDocument).GetElementsByTagName("DisconnectRequest")[0].Attributes["communicationReference"].Value;
-			if (!_references.Remove(reference))
+			IFdtCommunicationEvents dtm;
+			if (!_connections.TryGetValue(reference, out dtm))
 				return false;
-			_dtm.OnDisconnectResponse(invokeId, "<FDT><DisconnectResponse communicationReference=\"" + reference + "\" /></FDT>");
+			_connections.Remove(reference);
+			dtm.OnDisconnectResponse(invokeId, "<FDT><DisconnectResponse communicationReference=\"" + reference + "\" /></FDT>");
 			return true;
 		}
 
 		public bool TransactionRequest(string invokeId, string fdtXmlDocument)
 		{
 			XmlElement request = Parse(fdtXmlDocument).DocumentElement.FirstChild as XmlElement;
-			_dtm.OnTransactionResponse(invokeId, Answer(request));
+			string reference = request.GetAttribute("communicationReference");
+			IFdtCommunicationEvents dtm;
+			if (!_connections.TryGetValue(reference, out dtm))
+				throw new ArgumentException("unknown communication reference '" + reference + "'");
+			dtm.OnTransactionResponse(invokeId, Silent ? Error("no answer from slave address " + _slaveAddress) : Answer(request));
 			return true;
 		}
 
 		private string Answer(XmlElement request)
 		{
 			string reference = request.GetAttribute("communicationReference");
-			if (!_references.Contains(reference))
-				return Error("unknown communication reference '" + reference + "'");
-
 			if (request.Name == "ReadHoldingRegistersReq")
 			{
 				int start = int.Parse(request.GetAttribute("startAddress"));

@@ -8,8 +8,7 @@ namespace DTMServer.Tests
 {
 	/// <summary>
 	/// The one DTM that sends transactions, connected to the stand-in device at slave address 1
-	/// with the register map loaded. It is made before any test of the collection runs, so the
-	/// shared transmission queue works for it.
+	/// with the register map loaded.
 	/// </summary>
 	public class Device
 	{
@@ -29,9 +28,9 @@ namespace DTMServer.Tests
 			get { return Dtm.DeviceParameters; }
 		}
 
-		public static object Value(string name)
+		public object Value(string name)
 		{
-			return DeviceParameters.Configuration[name].Value;
+			return Parameters.Configuration[name].Value;
 		}
 
 		/// <summary>Runs the action and returns what it traced.</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using FdtHost;
 using Xunit;
 
 namespace DTMServer.Tests
@@ -49,27 +50,78 @@ namespace DTMServer.Tests
 			Assert.Contains("ExceptionCode: 2", Device.Traced(() => Assert.Equal("", Communicator.Command("DEBUG_PARAMS", 30000, 1, null))));
 			_device.Dtm.OnTransactionResponse("unknown", "<FDT />");
 
-			string reference = Communicator.CommunicationReference;
-			Communicator.CommunicationReference = "gone";
+			_device.Parameters.Configuration["S2pH"].Value = 7f;
+			_device.Parameters.Configuration["S2pHStatus"].Value = "80";
+			_device.Bus.Silent = true;
 			try
 			{
-				DeviceParameters.Configuration["User"].Value = 1u;
-				DeviceParameters.Configuration["S2pH"].Value = 7f;
-				DeviceParameters.Configuration["S2pHStatus"].Value = "80";
-				string traced = Device.Traced(() =>
-				{
-					_device.Parameters.ReadParameters("User");
-					_device.Parameters.StartMeasurement(null, false);
-				});
-				Assert.Contains("unknown communication reference", traced);
-				Assert.Null(Device.Value("User"));
-				Assert.Null(Device.Value("S2pH"));
-				Assert.Null(Device.Value("S2pHStatus"));
+				Assert.Contains("no answer", Device.Traced(() => _device.Parameters.StartMeasurement(null, false)));
+			}
+			finally
+			{
+				_device.Bus.Silent = false;
+			}
+			Assert.Null(_device.Value("S2pH"));
+			Assert.Null(_device.Value("S2pHStatus"));
+
+			// A request that the communication DTM refuses ends at once, with its message.
+			string reference = Communicator.CommunicationReference;
+			Communicator.CommunicationReference = "gone";
+			var watch = Stopwatch.StartNew();
+			try
+			{
+				_device.Parameters.Configuration["User"].Value = 1u;
+				Assert.Contains("unknown communication reference", Device.Traced(() => _device.Parameters.ReadParameters("User")));
+				Assert.Null(_device.Value("User"));
+				_device.Parameters.Configuration["User"].Value = 1u;
+				Assert.Contains("unknown communication reference", Device.Traced(() =>
+					Assert.Throws<IOException>(() => _device.Parameters.WriteChannelParameter("User"))));
 			}
 			finally
 			{
 				Communicator.CommunicationReference = reference;
 			}
+			Assert.True(watch.ElapsedMilliseconds < 3000);
+		}
+
+		[Fact]
+		public void TwoDevicesKeepTheirOwnConnectionAndValues()
+		{
+			var bus = new ModbusCommunication(1, 2000);
+			var dtm = new HrDtm();
+			dtm.Environment("Test_Second", new Frame());
+			dtm.SetCommunication(bus);
+			dtm.DeviceParameters.InitializeConfigurationItemList();
+			bus.Registers[1009] = 4;
+			SetRegisters(1010, 1, 0, 0);
+
+			dtm.DeviceParameters.ReadParameters("User");
+			_device.Parameters.ReadParameters("User");
+
+			Assert.Equal(4u, dtm.DeviceParameters.Configuration["User"].Value);
+			Assert.Equal(1u, _device.Value("User"));
+		}
+
+		[Fact]
+		public void AParameterNamedTwiceInTheMapStillTakesItsBytes()
+		{
+			string temp = Path.GetTempPath() + "MemoRail_Modbus.xml";
+			string map = Path.GetDirectoryName(typeof(DeviceParameters).Assembly.Location) + "\\MemoRail_Modbus.xml";
+			string shipped = File.ReadAllText(map);
+			File.WriteAllText(temp, shipped.Replace("<ns0:Parameter><ns0:ParameterName>TagName",
+				"<ns0:Parameter><ns0:ParameterName>User</ns0:ParameterName><ns0:ParamType>UINT16</ns0:ParamType><ns0:Bytes>2</ns0:Bytes></ns0:Parameter><ns0:Parameter><ns0:ParameterName>TagName"));
+			var parameters = new DeviceParameters(new Communicator());
+			try
+			{
+				parameters.InitializeConfigurationItemList();
+			}
+			finally
+			{
+				File.Delete(temp);
+				File.WriteAllText(map, shipped);
+			}
+			Assert.Equal(1010, parameters.Configuration["User"].RegisterStart);
+			Assert.Equal(2, parameters.Configuration["TagName"].ParameterOffset);
 		}
 
 		[Fact]
@@ -80,10 +132,10 @@ namespace DTMServer.Tests
 			_device.Parameters.ReadParameters("User");
 			_device.Parameters.ReadParameters("S2pH");
 
-			Assert.Equal(1u, Device.Value("User"));
-			Assert.Equal(0x12345678u, Device.Value("UserPasscode"));
-			Assert.Equal(7f, Device.Value("S2pH"));
-			Assert.Equal("80", Device.Value("S2pHStatus"));
+			Assert.Equal(1u, _device.Value("User"));
+			Assert.Equal(0x12345678u, _device.Value("UserPasscode"));
+			Assert.Equal(7f, _device.Value("S2pH"));
+			Assert.Equal("80", _device.Value("S2pHStatus"));
 
 			SetRegisters(1003, 0x4D65, 0x6D6F, 0x5261, 0x696C, 0x2020, 0x2020, 0x0302);
 			Communicator.IsBigEndian = true;
@@ -95,9 +147,9 @@ namespace DTMServer.Tests
 			{
 				Communicator.IsBigEndian = false;
 			}
-			Assert.Equal("MemoRail    ", Device.Value("DeviceName"));
-			Assert.Equal(3u, Device.Value("HardwareVersion"));
-			Assert.Equal(2u, Device.Value("SoftwareVersion"));
+			Assert.Equal("MemoRail    ", _device.Value("DeviceName"));
+			Assert.Equal(3u, _device.Value("HardwareVersion"));
+			Assert.Equal(2u, _device.Value("SoftwareVersion"));
 		}
 
 		[Fact]
@@ -117,28 +169,32 @@ namespace DTMServer.Tests
 			{
 				_device.Parameters.ActiveChannel = 1;
 			}
-			Assert.Equal(2u, Device.Value("ChannelCount"));
-			Assert.Equal(3u, Device.Value("User"));
-			Assert.Equal(8f, Device.Value("S2pH"));
-			Assert.Equal("58", Device.Value("S2pHStatus"));
+			Assert.Equal(2u, _device.Value("ChannelCount"));
+			Assert.Equal(3u, _device.Value("User"));
+			Assert.Equal(8f, _device.Value("S2pH"));
+			Assert.Equal("58", _device.Value("S2pHStatus"));
 		}
 
 		[Fact]
 		public void WritesEncodeTheWholeBlock()
 		{
-			DeviceParameters.Configuration["User"].Value = 1u;
-			DeviceParameters.Configuration["UserPasscode"].Value = 0x2E1C0E23u;
-			DeviceParameters.Configuration["TagName"].Value = "AB";
-			DeviceParameters.Configuration["S2pHOffset"].Value = 7f;
+			_device.Parameters.Configuration["User"].Value = 1u;
+			_device.Parameters.Configuration["UserPasscode"].Value = 0x2E1C0E23u;
+			_device.Parameters.Configuration["TagName"].Value = "AB";
+			_device.Parameters.Configuration["S2pHOffset"].Value = 7f;
 			_device.Parameters.WriteChannelParameter("User");
 			_device.Parameters.WriteChannelParameter("TagName");
 			_device.Parameters.WriteChannelParameter("S2pHOffset");
 
 			Assert.Equal(new ushort[] {0x0001, 0x0E23, 0x2E1C}, Registers(1010, 3));
+
+			_device.Parameters.Configuration["User"].Value = null;
+			_device.Parameters.WriteChannelParameter("UserPasscode");
+			Assert.Equal(new ushort[] {0x0000, 0x0E23, 0x2E1C}, Registers(1010, 3));
 			Assert.Equal(new ushort[] {0x4142, 0x2020, 0x2020, 0x2020}, Registers(1030, 4));
-			DeviceParameters.Configuration["S2pHOffset"].Value = null;
+			_device.Parameters.Configuration["S2pHOffset"].Value = null;
 			_device.Parameters.ReadParameters("S2pHOffset");
-			Assert.Equal(7f, Device.Value("S2pHOffset"));
+			Assert.Equal(7f, _device.Value("S2pHOffset"));
 		}
 
 		[Fact]
@@ -146,13 +202,13 @@ namespace DTMServer.Tests
 		{
 			SetRegisters(2000, 0x0000, 0x4100, 0x0080);
 			SetRegisters(2003, 0x0000, 0x41A0);
-			DeviceParameters.Configuration["S1Temperature"].Value = null;
+			_device.Parameters.Configuration["S1Temperature"].Value = null;
 
 			_device.Parameters.StartMeasurement(null, false);
-			Assert.Equal(8f, Device.Value("S1OxyPartialPressure"));
-			Assert.Null(Device.Value("S1Temperature"));
+			Assert.Equal(8f, _device.Value("S1OxyPartialPressure"));
+			Assert.Null(_device.Value("S1Temperature"));
 			_device.Parameters.StartMeasurement("TEMP", false);
-			Assert.Equal(20f, Device.Value("S1Temperature"));
+			Assert.Equal(20f, _device.Value("S1Temperature"));
 			Assert.False(_device.Parameters.Autopause);
 
 			Communicator.IsConnected = false;

@@ -145,9 +145,8 @@ namespace DTMServer.Tests
 			dtm.PrepareToReleaseCommunication();
 			Assert.False(dtm.Communicator.IsConnected);
 			Assert.Null(dtm.Communicator.CommunicationReference);
-			Assert.Contains("Test_Release", frame.PreparedToReleaseCommunication);
-
 			Assert.True(dtm.ReleaseCommunication());
+			Assert.Equal(new[] {"Test_Release"}, frame.PreparedToReleaseCommunication);
 		}
 
 		[Fact]

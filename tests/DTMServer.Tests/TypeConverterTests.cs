@@ -1,3 +1,4 @@
+using System;
 using DTMServer;
 using Xunit;
 
@@ -28,6 +29,7 @@ namespace DTMServer.Tests
 		public void UnsignedValuesTakeTheByteOrder(bool littleEndian, string hex16, string hex32)
 		{
 			Assert.Equal(hex16, TypeConverter.UIntToHexString(0x1234, littleEndian));
+			Assert.Throws<OverflowException>(() => TypeConverter.UIntToHexString(0x12345, littleEndian));
 			Assert.Equal(hex32, TypeConverter.UInt32ToHexString(0x12345678, littleEndian));
 			Assert.Equal(0x1234u, TypeConverter.HexStringToUInt(AsRead(hex16, littleEndian), littleEndian));
 			Assert.Equal(0x12345678u, TypeConverter.HexStringToUInt(AsRead(hex32, littleEndian), littleEndian));

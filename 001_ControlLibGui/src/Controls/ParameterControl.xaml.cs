@@ -22,6 +22,8 @@ namespace ControlLibGui.Controls
 		/// assumes a set name that exists there.
 		/// </summary>
 		private string _parameterName = null;
+		// The device parameters of the DTM that Init handed over when this control was built.
+		private readonly DeviceParameters DeviceParameters = HrActiveX.DeviceParameters;
 		public Boolean IsPrivateEnabled  {get;set;}
 		public ParameterControl()
 		{
@@ -92,8 +94,9 @@ namespace ControlLibGui.Controls
 					this.StringBox.Visibility = this.UIntBox.Visibility = Visibility.Collapsed;
 					if (this._parameterName != null && DeviceParameters.Configuration != null && DeviceParameters.Configuration.ContainsKey(this._parameterName)) {
 					{
-						// Subscribes so the checkbox follows the device value. The handler is
-						// never detached, so setting the type again adds another subscription.
+						// Subscribes so the checkbox follows the device value, once however often
+						// the type is set.
+						DeviceParameters.Configuration[this._parameterName].PropertyChanged -= ParameterControl_PropertyChanged;
 						DeviceParameters.Configuration[this._parameterName].PropertyChanged += ParameterControl_PropertyChanged;
 						
 					}
@@ -204,7 +207,7 @@ namespace ControlLibGui.Controls
 			try {
 				// Writes the value already pushed into the configuration by binding. On failure
 				// the message is shown and no green flash happens.
-				HrActiveX.DeviceParameters.WriteChannelParameter(name);
+				DeviceParameters.WriteChannelParameter(name);
 			} catch (Exception ex) {
 				MessageBox.Show(ex.Message);
 				return;
@@ -235,13 +238,13 @@ namespace ControlLibGui.Controls
 
 private void RefreshBt_Click(object sender, RoutedEventArgs e)
 {
-	HrActiveX.DeviceParameters.ReadChannelParameters(ParameterName);
+	DeviceParameters.ReadChannelParameters(ParameterName);
 }
 
 private void AutoRefreshBt_Click(object sender, RoutedEventArgs e)
 {
 	// Green shows that auto refresh is on, as returned by ToggleAutoRefresh.
-	this.Background = HrActiveX.DeviceParameters.ToggleAutoRefresh(ParameterName,true)? Brushes.Green:Brushes.Transparent;
+	this.Background = DeviceParameters.ToggleAutoRefresh(ParameterName,true)? Brushes.Green:Brushes.Transparent;
 	
 	
 }
