@@ -48,6 +48,8 @@ namespace ControlLibGui
 
         public static System.Windows.UIElement Ui;
 
+        private static readonly string[] SubKeys = { "Control", "Programmable", "Insertable", "TypeLib", "VersionIndependentProgID", "MiscStatus" };
+
         /// <summary>
         /// Runs at COM registration and adds the keys that let containers list and insert this
         /// class as an ActiveX control.
@@ -59,9 +61,7 @@ namespace ControlLibGui
             keyNameBuilder.Replace(@"HKEY_CLASSES_ROOT\", "");
             var baseKey = Registry.ClassesRoot.OpenSubKey(keyNameBuilder.ToString(), true);
 
-            string[] subKeys = { "Control", "Programmable", "Insertable", "TypeLib", "VersionIndependentProgID", "MiscStatus" };
-
-            foreach (string subKey in subKeys)
+            foreach (string subKey in SubKeys)
             {
                 // Without the class key there is nothing to extend, so every subkey is skipped.
                 if (baseKey == null) continue;
@@ -103,8 +103,7 @@ namespace ControlLibGui
             var baseKey = Registry.ClassesRoot.OpenSubKey(keyNameBuilder.ToString(), true);
             if (baseKey != null)
             {
-                baseKey.DeleteSubKey("Control", false);
-                foreach (string subKey in new[] { "Programmable", "Insertable", "TypeLib", "VersionIndependentProgID", "MiscStatus" })
+                foreach (string subKey in SubKeys)
                     baseKey.DeleteSubKeyTree(subKey, false);
                 var inProcKey = baseKey.OpenSubKey("InprocServer32", true);
 

@@ -18,7 +18,7 @@ namespace ControlLibGui {
         // The DTM that Init handed over for this window; a later Init for another device does not
         // change it.
         private readonly HrDtm _dtm = GlobalHrDtm;
-        private readonly DeviceParameters DeviceParameters = GlobalHrDtm.DeviceParameters;
+        private DeviceParameters DeviceParameters { get { return _dtm.DeviceParameters; } }
 
 		/// <summary>
 		/// The configuration list is built before InitializeComponent so parameter controls created
