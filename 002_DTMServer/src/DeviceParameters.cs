@@ -50,9 +50,9 @@ namespace DTMServer
 
         private string _refreshParameter;
 
-        public DeviceParameters(Communicator comunicator)
+        public DeviceParameters(Communicator communicator)
         {
-            _Com = comunicator;
+            _Com = communicator;
             _timer = new Timer{ Interval = 1000, Enabled = false };
             _refreshTimer = new Timer {Interval = 1000, Enabled = false};
           
@@ -72,19 +72,19 @@ namespace DTMServer
             // A copy in the temp folder, if there is one, replaces the file next to the assembly
             // before loading; if copying is denied, the existing file is used.
             var tempModbusXMLPath = Path.GetTempPath() + "MemoRail_Modbus.xml";
-            var copyScrModXMLPath = Path.GetDirectoryName(Assembly.GetAssembly(GetType()).Location) +
-                                    "\\MemoRail_Modbus.xml";
+            var modbusXMLPath = Path.GetDirectoryName(Assembly.GetAssembly(GetType()).Location) +
+                                "\\MemoRail_Modbus.xml";
             if (File.Exists(tempModbusXMLPath))
             {
                 try
                 {
-                    File.Copy(tempModbusXMLPath, copyScrModXMLPath, true);
+                    File.Copy(tempModbusXMLPath, modbusXMLPath, true);
                 }
                 catch (UnauthorizedAccessException)
                 {
                 }
             }
-            var r = new XmlTextReader(copyScrModXMLPath);
+            var r = new XmlTextReader(modbusXMLPath);
             r.XmlResolver = null;
             doc.Load(r);
             r.Close();

@@ -186,8 +186,8 @@ namespace DTMServer
 			XmlNode connReq = xmlConnectRequest.GetElementsByTagName("ConnectRequest")[0];
 			connReq.Attributes["fdt:systemTag"].Value = _sysTag;
 
-			XmlNode transId = xmlConnectRequest.GetElementsByTagName("mb:ModbusSerial")[0];
-			transId.Attributes["slaveAddress"].InnerText = Communicator.SlaveAdress.ToString();
+			XmlNode modbusSerialNode = xmlConnectRequest.GetElementsByTagName("mb:ModbusSerial")[0];
+			modbusSerialNode.Attributes["slaveAddress"].InnerText = Communicator.SlaveAdress.ToString();
 
 
 			XmlDocument xmlProtocol = new XmlDocument();
@@ -217,8 +217,8 @@ namespace DTMServer
 				XmlDocument xmlDisconnectRequest = new XmlDocument();
 				xmlDisconnectRequest.Load(HrDtm.XmlDir + "XMLDisconnectRequest.xml");
 
-				XmlNode connReq = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
-				connReq.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
+				XmlNode disconnectNode = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
+				disconnectNode.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
 
 				// After an accepted disconnect, OnDisconnectResponse notifies the frame.
 				if (Communicator.Communication.DisconnectRequest(Guid.NewGuid().ToString(), xmlDisconnectRequest.InnerXml))
@@ -239,10 +239,10 @@ namespace DTMServer
 			XmlDocument xmlDisconnectRequest = new XmlDocument();
 			xmlDisconnectRequest.Load(HrDtm.XmlDir + "XMLDisconnectRequest.xml");
 
-			XmlNode connReq = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
+			XmlNode disconnectNode = xmlDisconnectRequest.GetElementsByTagName("DisconnectRequest")[0];
 			// As in PrepareToReleaseCommunication, the request is sent only while a reference is
 			// held; the result is ignored.
-			connReq.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
+			disconnectNode.Attributes["communicationReference"].Value = Communicator.CommunicationReference;
 
 			Communicator.Communication.DisconnectRequest(Guid.NewGuid().ToString(), xmlDisconnectRequest.InnerXml);
 			return true;
@@ -307,10 +307,10 @@ namespace DTMServer
 			XmlDocument xmlParameter = new XmlDocument();
 			xmlParameter.Load(XmlDir + "XMLParameter.xml");
 
-			XmlNode transId = xmlParameter.GetElementsByTagName("mb:ModbusSerial")[0];
+			XmlNode modbusSerialNode = xmlParameter.GetElementsByTagName("mb:ModbusSerial")[0];
 			// The returned document always reflects the in-memory address and tag, which
 			// Environment or SetParameters may have changed from the template.
-			transId.Attributes["slaveAddress"].InnerText = Communicator.SlaveAdress.ToString();
+			modbusSerialNode.Attributes["slaveAddress"].InnerText = Communicator.SlaveAdress.ToString();
 
 			XmlNode tagNode = xmlParameter.GetElementsByTagName("DtmDevice")[0];
 			
@@ -331,12 +331,12 @@ namespace DTMServer
 			XmlNode tagNode = xmlParameter.GetElementsByTagName("DtmDevice")[0];
 			Communicator.SlaveName = tagNode.Attributes["fdt:tag"].InnerText;
 
-			XmlNode transId = xmlParameter.GetElementsByTagName("mb:ModbusSerial")[0];
+			XmlNode modbusSerialNode = xmlParameter.GetElementsByTagName("mb:ModbusSerial")[0];
 			int val = 1;
 
 			// If the address does not parse, the previous address is kept, because TryParse has
 			// overwritten val but the assignment is skipped.
-			if (int.TryParse(transId.Attributes["slaveAddress"].InnerText, out val))
+			if (int.TryParse(modbusSerialNode.Attributes["slaveAddress"].InnerText, out val))
 				Communicator.SlaveAdress = val;
 
 
@@ -345,10 +345,10 @@ namespace DTMServer
 			// default collection. Only the first matching entry is updated.
 			for (int i = 0; i < Properties.Settings.Default.Slaves.Count; i++ )
 			{
-				string[] val2 = Properties.Settings.Default.Slaves[i].Split(new[]{','});
-				if(val2[0] == _sysTag)
+				string[] values = Properties.Settings.Default.Slaves[i].Split(new[]{','});
+				if(values[0] == _sysTag)
 				{
-					Properties.Settings.Default.Slaves[i] = val2[0] + "," + Communicator.SlaveAdress.ToString() + "," +
+					Properties.Settings.Default.Slaves[i] = values[0] + "," + Communicator.SlaveAdress.ToString() + "," +
 					                                       Communicator.SlaveName;
 					found = true;
 					break;
@@ -370,7 +370,7 @@ namespace DTMServer
 		public string GetActiveXGuid(string functionCall)
 		{
 			Trace.WriteLine("GetActiveXGuid called.");
-			return "{121C3E0E-DC6E-45dc-952B-A6617F0FAA99}"; // we only have one device type, so we don;t need to distinguish here
+			return "{121C3E0E-DC6E-45dc-952B-A6617F0FAA99}"; // we only have one device type, so we don't need to distinguish here
 		}
 
 		// Methode gibt die ProgID der GUI zurück.

@@ -156,8 +156,8 @@ namespace DTMServer
 				if (!_pendingRequest.ContainsKey(key))
 					return default(T);
 
-				object[] stuff = _pendingRequest[key];
-				return (T) stuff[0];
+				object[] request = _pendingRequest[key];
+				return (T) request[0];
 			}
 		}
 
@@ -167,16 +167,16 @@ namespace DTMServer
 		/// </summary>
 		public void Next(string key)
 		{
-			object[] stuff;
+			object[] request;
 			lock (_workQueue)
 			{
 				if (!_pendingRequest.ContainsKey(key))
 					return;
 
-				stuff = _pendingRequest[key];
+				request = _pendingRequest[key];
 				_pendingRequest.Remove(key);
 			}
-			EventWaitHandle w = (EventWaitHandle) stuff[1];
+			EventWaitHandle w = (EventWaitHandle) request[1];
 			if (w != null) w.Set();
 		}
 

@@ -110,17 +110,17 @@ namespace DTMServer
 
 		public static string FloatToHexString(float val, bool littleEndian)
 		{
-			byte[] doubleArray = BitConverter.GetBytes(val);
+			byte[] floatBytes = BitConverter.GetBytes(val);
 
 			// BitConverter gives host byte order, which is little-endian on typical .NET hosts;
 			// reversing gives big-endian. The output uses lowercase digits.
 			if (!littleEndian)
-				Array.Reverse(doubleArray);
+				Array.Reverse(floatBytes);
 
-			System.Text.StringBuilder sb = new System.Text.StringBuilder(doubleArray.Length*2);
-			for (int i = 0; i < doubleArray.Length; i++)
+			System.Text.StringBuilder sb = new System.Text.StringBuilder(floatBytes.Length*2);
+			for (int i = 0; i < floatBytes.Length; i++)
 			{
-				sb.AppendFormat("{0:x2}", doubleArray[i]);
+				sb.AppendFormat("{0:x2}", floatBytes[i]);
 			}
 			string hexValue = sb.ToString();
 
