@@ -191,7 +191,6 @@ namespace DTMServer
             {
                 if (modbusException.Attributes["modbusExceptionCode"] != null)
                 {
-                    modbus.ErrorMessage = modbusException.Attributes["modbusExceptionCode"].Value;
                     modbus.ErrorMessage = "ExceptionCode: " + modbusException.Attributes["modbusExceptionCode"].Value + " (" + modbus.StartAdress + ")";
                 }
                 _processQueue.Next(invokeId);

@@ -46,10 +46,10 @@ namespace DTMServer
                 switch (st.GetFrame(3).GetMethod().Name)
                 {
                     case "TraceError":
-                        WriteLine(message, st.GetFrame(3).GetMethod().Name.Equals("TraceError") ? "ERROR" : "");
+                        WriteLine(message, "ERROR");
                         break;
                     case "TraceWarning":
-                        WriteLine(message, st.GetFrame(3).GetMethod().Name.Equals("TraceWarning") ? "WARNING" : "");
+                        WriteLine(message, "WARNING");
                         break;
                     case "TraceInformation":
                         WriteLine(message, "");

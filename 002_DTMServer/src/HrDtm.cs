@@ -34,7 +34,7 @@ namespace DTMServer
 		private string _sysTag;
 		private IDtmEvents _fdtEvent;
 
-		public readonly Communicator Communicator = new Communicator();
+		public readonly Communicator Communicator;
 
 		/// <summary>
 		/// The log file goes to the current user's desktop; the listener object is created for
@@ -48,8 +48,6 @@ namespace DTMServer
 		public HrDtm()
 		{
 			bool loggerExists = false;
-			// This replaces the instance built by the field initializer, so DeviceParameters and
-			// every later use see the communicator configured here.
 			Communicator = new Communicator();
 			Communicator.SlaveName = "MemoRail";
 			Communicator.SlaveAdress = 1;
@@ -61,7 +59,7 @@ namespace DTMServer
 					loggerExists = true;
 			}
 			if(!loggerExists)
-				Trace.Listeners.Add((_customTextWriterTraceListener));
+				Trace.Listeners.Add(_customTextWriterTraceListener);
 			// Must run after the defaults are set because DeviceParameters is given this same
 			// Communicator.
 			DeviceParameters = new DeviceParameters(Communicator);
@@ -197,9 +195,8 @@ namespace DTMServer
 			XmlNode busCategoryNode = xmlProtocol.GetElementsByTagName("fdt:BusCategory")[0];
 			string busCategory = busCategoryNode.Attributes["busCategory"].Value;
 
-			bool ret = Communicator.Communication.ConnectRequest(this, Guid.NewGuid().ToString(), busCategory,
-			                                                      xmlConnectRequest.InnerXml);
-			return ret;
+			return Communicator.Communication.ConnectRequest(this, Guid.NewGuid().ToString(), busCategory,
+			                                                 xmlConnectRequest.InnerXml);
 		}
 
 		public bool PrepareToRelease()

@@ -44,10 +44,9 @@ namespace DTMServer
 
 		public static UInt32 HexStringToUInt(string input, bool littleEndian)
 		{
-			string swpInput = input;
 			// Bytes within each word are always swapped. For 8 digits in little-endian mode the
 			// two words are exchanged as well, for example "12345678" becomes "78563412".
-			swpInput = SwapRegisterValues(input);
+			string swpInput = SwapRegisterValues(input);
 
 			if (littleEndian && input.Length == 8)
 			{
@@ -55,15 +54,13 @@ namespace DTMServer
 			}
 
 
-			UInt32 number = UInt32.Parse(swpInput,
-			                             System.Globalization.NumberStyles.AllowHexSpecifier);
-			return number;
+			return UInt32.Parse(swpInput,
+			                    System.Globalization.NumberStyles.AllowHexSpecifier);
 		}
 
 		public static string HexStringToHex(string input, bool littleEndian)
 		{
-			input = SwapRegisterValues(input);
-			return input;
+			return SwapRegisterValues(input);
 		}
 
 		public static string AsciiToHexString(string val)
@@ -122,9 +119,7 @@ namespace DTMServer
 			{
 				sb.AppendFormat("{0:x2}", floatBytes[i]);
 			}
-			string hexValue = sb.ToString();
-
-			return hexValue;
+			return sb.ToString();
 		}
 
 		public static string SwapRegisterValues(string inString)
