@@ -33,7 +33,7 @@ namespace ControlLibGui
             Loaded += (sender, e) => _timer.Enabled = Equals(TestButton.Content, "Stoppen");
         }
 
-        private void button1_Click(object sender, RoutedEventArgs e)
+        private void Read_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -53,7 +53,7 @@ namespace ControlLibGui
             }
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void Write_Click(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -9,7 +9,7 @@ using DTMServer;
 using Jigfdt.Fdt100;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.Win32;
-using MAPL=System.Drawing;
+using Drawing = System.Drawing;
 using Panel = System.Windows.Forms.Panel;
 
 namespace ControlLibGui
@@ -242,11 +242,11 @@ namespace ControlLibGui
             // Throws if the XML has no FDTFunctionCall element or no functionId attribute, so Init
             // never returns false.
             XmlNode oNode = xmlDocument.GetElementsByTagName("FDTFunctionCall")[0];
-            string wertStr = oNode.Attributes.GetNamedItem("func:functionId").InnerText;
+            string functionId = oNode.Attributes.GetNamedItem("func:functionId").InnerText;
 
-            if (wertStr == "2")
+            if (functionId == "2")
                 InitializeComponent(2);
-            if (wertStr == "3")
+            if (functionId == "3")
                 InitializeComponent(3);
 
             return true;
@@ -278,11 +278,11 @@ namespace ControlLibGui
             // _host
             // 
             _host.AutoSize = true;
-            _host.BackColor = MAPL.Color.Transparent;
+            _host.BackColor = Drawing.Color.Transparent;
             _host.Dock = System.Windows.Forms.DockStyle.Fill;
-            _host.Location = new MAPL.Point(0, 0);
+            _host.Location = new Drawing.Point(0, 0);
             _host.Name = "_host";
-            _host.Size = new MAPL.Size(0, 0);
+            _host.Size = new Drawing.Size(0, 0);
             _host.TabIndex = 0;
             _host.Child = Ui;
             // 
@@ -290,10 +290,10 @@ namespace ControlLibGui
             // 
             AutoSize = true;
             AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
-            BackColor = MAPL.Color.Transparent;
+            BackColor = Drawing.Color.Transparent;
             Controls.Add(_host);
             Dock = System.Windows.Forms.DockStyle.Fill;
-            Size = new MAPL.Size(0, 0);
+            Size = new Drawing.Size(0, 0);
             ResumeLayout(false);
             PerformLayout();
         }

@@ -14,18 +14,13 @@ namespace ControlLibGui.BindingConverter {
 		{
 			// Null is shown as the epoch itself rather than as empty.
 			if (value==null) {
-				var date = new DateTime(2000,1,1,0,0,0);
-				return date.ToString();
+				return Date2000.ToString();
 			}
 			if(value is uint) {
-				var date = new DateTime(2000,1,1,0,0,0);
-				date=date.AddSeconds((uint)value);
-				return date.ToString();
+				return Date2000.AddSeconds((uint)value).ToString();
 			}
 			if(value is long) {
-				var date = new DateTime(2000,1,1,0,0,0);
-				date=date.AddSeconds((long)value);
-				return date.ToString();
+				return Date2000.AddSeconds((long)value).ToString();
 			}
 			return value;
 		}
@@ -43,7 +38,7 @@ namespace ControlLibGui.BindingConverter {
 			} catch (Exception) {
 				MessageBox.Show("Invalid date: "+value);
 			}
-			return (object)value;
+			return value;
 		}
 	}
 }

@@ -51,7 +51,7 @@ namespace ControlLibGui.BindingConverter {
 			}
 			
 			if (value!=null) return value.ToString();
-				return (object)value;
+				return value;
 		}
 
 		public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
@@ -63,12 +63,12 @@ namespace ControlLibGui.BindingConverter {
 						// Only dot-free input goes through the culture-aware TryParse.
 						if (value.ToString().Contains(".")) {return value;}
 						var floatResult = float.TryParse(value.ToString(), out float floatOutPut);
-						return floatResult? (object) floatOutPut:value;
+						return floatResult? floatOutPut:value;
 					case "uint":
 						var uintResult = uint.TryParse(value.ToString(), out uint outPut);
 						// Input that fails to parse is returned as the original string. A null
 						// parameter or value throws inside the try and is also returned unchanged.
-						return  uintResult? (uint) outPut:value; 
+						return  uintResult? outPut:value; 
 				}
 			} catch (Exception) {}
 			return value;
